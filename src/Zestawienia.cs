@@ -243,4 +243,20 @@ namespace CeidgExplorer
             return wiersze;
         }
     }
+
+    /// <summary>Jeden wymiar zestawienia (np. "Miasto") z rozkladem na slupki.</summary>
+    public class GrupaStatystyk
+    {
+        public string Tytul { get; set; } = "";
+        public List<SlupekStatystyki> Slupki { get; set; } = new List<SlupekStatystyki>();
+    }
+
+    /// <summary>Jedna wartosc wymiaru: ile wpisow, dlugosc paska (0–1) i procent wszystkich.</summary>
+    public class SlupekStatystyki
+    {
+        public string Nazwa { get; set; } = "";
+        public int Ile { get; set; }
+        public double Udzial { get; set; }
+        public string Procent { get; set; } = "";
+    }
 }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CeidgExplorer
+{
+    public partial class App : Application
+    {
+    }
+}
