@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using static CeidgExplorer.KlientKrs;
 
 namespace CeidgExplorer
 {
@@ -114,14 +115,6 @@ namespace CeidgExplorer
                 f.Wojewodztwo = Tekst(a, "wojewodztwo");
             }
             return f;
-        }
-
-        private static string Tekst(JsonElement e, string nazwa)
-        {
-            if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(nazwa, out var j)) return "";
-            if (j.ValueKind == JsonValueKind.String) return (j.GetString() ?? "").Trim();
-            if (j.ValueKind == JsonValueKind.Number) return j.ToString();
-            return "";
         }
 
         /// <summary>Tresc odpowiedzi; null = 204 (brak danych). Kazdy inny blad to BladApi.</summary>

@@ -283,7 +283,7 @@ namespace CeidgExplorer
             return "";
         }
 
-        private static string Tekst(JsonElement? e, string nazwa)
+        internal static string Tekst(JsonElement? e, string nazwa)
         {
             if (e == null || e.Value.ValueKind != JsonValueKind.Object) return "";
             JsonElement j;

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using static CeidgExplorer.KlientKrs;
 
 namespace CeidgExplorer
 {
@@ -120,14 +121,6 @@ namespace CeidgExplorer
             f.Id = "VAT-" + f.Nip;
             f.Szczegoly = p.Clone();
             return f;
-        }
-
-        private static string Tekst(JsonElement e, string nazwa)
-        {
-            if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(nazwa, out var j)) return "";
-            if (j.ValueKind == JsonValueKind.String) return (j.GetString() ?? "").Trim();
-            if (j.ValueKind == JsonValueKind.Number) return j.ToString();
-            return "";
         }
     }
 }

@@ -89,7 +89,7 @@ namespace CeidgExplorer
                           + "). Aby dalej wyszukiwać, wpisz kod aktywacyjny.";
                 return false;
             }
-            if (!Czytaj(d.Kod).Poprawny)
+            if (!Czytaj(d.Kod ?? "").Poprawny)
             {
                 komunikat = "Zapisana licencja jest nieprawidłowa. Wpisz kod aktywacyjny ponownie.";
                 return false;
