@@ -20,6 +20,7 @@ public class WpisHistorii
 /// <summary>
 /// Ustawienia programu trzymane w zwykłym pliku JSON w folderze profilu użytkownika.
 /// </summary>
+[JsonNumberHandling(JsonNumberHandling.AllowNamedFloatingPointLiterals)]
 public class Ustawienia
 {
     public string KluczZaszyfrowany { get; set; } = "";
