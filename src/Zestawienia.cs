@@ -61,7 +61,7 @@ namespace CeidgExplorer
                 .ThenBy(x => x.Nazwa)
                 .ToList();
 
-            int najwiecej = zliczone[0].Ile;
+            int najwiecej = Math.Max(zliczone[0].Ile, zliczone.Skip(ileNajwyzej).Sum(x => x.Ile));
             int suma = czyste.Count;
 
             foreach (var x in zliczone.Take(ileNajwyzej))
@@ -70,8 +70,8 @@ namespace CeidgExplorer
                 {
                     Nazwa = x.Nazwa,
                     Ile = x.Ile,
-                    // Udzial liczony wzgledem najliczniejszej grupy, zeby najdluzszy
-                    // pasek zawsze wypelnial cala szerokosc.
+                    // Udzial liczony wzgledem najdluzszego paska (najliczniejszej grupy
+                    // albo pozostalych), zeby ten zawsze wypelnial cala szerokosc.
                     Udzial = najwiecej == 0 ? 0 : (double)x.Ile / najwiecej,
                     Procent = (100.0 * x.Ile / suma).ToString("0.#") + "%",
                 });

@@ -118,6 +118,11 @@ public class ModelTesty
         Assert.Equal("(pozostałe: 1)", miasto.Slupki[12].Nazwa);
         Assert.Equal(0.5, miasto.Slupki[1].Udzial);
         Assert.DoesNotContain(Zestawienia.Policz(firmy), g => g.Tytul == "Województwo"); // same puste
+        // Wiele malych miast: pozostale (8) sa dluzsze niz najliczniejsze (2), a pasek i tak miesci sie w 0–1.
+        var male = Enumerable.Range(1, 20).Select(i => Przyklad("M" + i, "Wies" + i)).Append(Przyklad("M0", "Wies1")).ToList();
+        var slupki = Zestawienia.Policz(male).Single(g => g.Tytul == "Miasto").Slupki;
+        Assert.Equal((8, 1.0), (slupki[12].Ile, slupki[12].Udzial));
+        Assert.Equal(0.25, slupki[0].Udzial);
 
         var tekst = Zestawienia.Tekst(firmy);
         Assert.Contains("Liczba wpisów: 14", tekst);

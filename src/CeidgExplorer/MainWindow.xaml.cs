@@ -339,7 +339,7 @@ namespace CeidgExplorer
             bool tylkoVat = !mamKluczCeidg && !mamKluczRegon && ust.WykazVat;
             bool pustoCeidg = k.PustyDlaCeidg();
             bool ok = true;
-            if (pustoCeidg)
+            if (pustoCeidg || tylkoVat)
             {
                 wyniki.Clear();
                 widziane.Clear();
