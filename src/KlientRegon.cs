@@ -34,11 +34,11 @@ public class KlientRegon
     private static string Koperta(string akcja, string cialo) =>
         "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
         "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" " +
-        "xmlns:ns=\"http://CIS/BIR/PUBL/2014/07\" " +
-        "xmlns:dat=\"http://CIS/BIR/PUBL/2014/07/DataContract\" " +
+        "xmlns:ns=\"" + Ns + "\" " +
+        "xmlns:dat=\"" + Ns + "/DataContract\" " +
         "xmlns:a=\"http://www.w3.org/2005/08/addressing\">" +
         "<soap:Header><a:Action soap:mustUnderstand=\"1\">" +
-        "http://CIS/BIR/PUBL/2014/07/IUslugaBIRzewnPubl/" + akcja +
+        Ns + "/IUslugaBIRzewnPubl/" + akcja +
         "</a:Action><a:To soap:mustUnderstand=\"1\">" + Baza + "</a:To></soap:Header>" +
         "<soap:Body>" + cialo + "</soap:Body></soap:Envelope>";
 
