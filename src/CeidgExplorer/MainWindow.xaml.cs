@@ -311,7 +311,7 @@ namespace CeidgExplorer
                     // NIP nie zaczyna się zerem i ma poprawną sumę kontrolną — inaczej to KRS.
                     pole = (numer[0] == '0' || !Numery.NipPoprawny(numer)) ? "krs" : "nip";
                 }
-                else if (numer.Length == 9 || numer.Length == 14) { if (numer.Length == szybko.Replace("-", "").Replace(" ", "").Length) pole = "regon"; }
+                else if (numer.Length == 9 || numer.Length == 14) { if (samCyfry) pole = "regon"; }
                 UstawPole(pole, pole == "nazwa" ? szybko : numer);
                 SzybkieSzukanie.Text = "";
             }
@@ -346,7 +346,7 @@ namespace CeidgExplorer
                 biezaca = new Strona();
                 OdswiezWidok();
             }
-            else if (!tylkoVat)
+            else
             {
                 ok = await Wykonaj(() => klient.SzukajAsync(k, anulowanie.Token, Postep()), true);
             }
@@ -1680,7 +1680,7 @@ namespace CeidgExplorer
             if (d.Typ == TypLicencji.Trial)
             {
                 OpisLicencji.Text = aktywna
-                    ? string.Format("Wersja próbna — pozostało {0} z {1} {2}.", proby, 4, Licencja.OdmianaWyszukan(proby))
+                    ? string.Format("Wersja próbna — pozostało {0} z {1} {2}.", proby, Licencja.ProbyTrial, Licencja.OdmianaWyszukan(proby))
                     : "Wersja próbna wyczerpana — program nie wyszuka już nic bez kodu.";
                 OpisLicencjiKod.Text = "Kod aktywacyjny nie został jeszcze wprowadzony.";
                 return;
