@@ -87,7 +87,7 @@ namespace CeidgExplorer
 
                 Firma f;
                 try { f = ZOdpisu(json, krs); }
-                catch (JsonException) { continue; }
+                catch (JsonException) { throw new BladApi(0, "API KRS zwróciło odpis, którego nie da się odczytać."); }
                 if (f == null) continue;
 
                 cache[krs] = Tuple.Create(DateTime.UtcNow, f);

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace CeidgExplorer.Testy;
@@ -26,6 +29,31 @@ public class KrsRegonTesty
         Assert.StartsWith("STOWARZYSZENIE", firmy.Single(f => f.Krs == "0000439920").Nazwa);
         Assert.Equal("KRS w likwidacji", firmy.Single(f => f.Krs == "0000817438").Status);
         Assert.Equal("KRS upadłość", firmy.Single(f => f.Krs == "0000491192").Status);
+    }
+
+    [Fact]
+    public async Task Krs_OdpowiedzNieJsonToBladANieBrakNumeru()
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var adres = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        using var serwer = new HttpListener();
+        serwer.Prefixes.Add(adres + "/");
+        serwer.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var r = (await serwer.GetContextAsync()).Response;
+                r.OutputStream.Write(Encoding.UTF8.GetBytes("<html>Przerwa techniczna</html>"));
+                r.Close();
+            }
+        });
+        var baza = KlientKrs.Baza;
+        KlientKrs.Baza = adres;
+        try { await Assert.ThrowsAsync<BladApi>(() => new KlientKrs().PoKrsAsync("867446", Bez)); }
+        finally { KlientKrs.Baza = baza; }
     }
 
     [Fact]
