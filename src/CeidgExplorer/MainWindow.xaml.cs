@@ -536,7 +536,7 @@ namespace CeidgExplorer
             int proby;
             string komunikat;
             Licencja.CzyAktywna(out komunikat, out proby);
-            if (proby <= 0) return;
+            if (proby <= 0) { PasekTrial.Visibility = Visibility.Collapsed; return; }
             PasekTrial.Visibility = Visibility.Visible;
             TekstTrial.Text = string.Format("Tryb TRIAL — pozostało {0} {1}", proby, Licencja.OdmianaWyszukan(proby));
             TekstPrzyciskuTrial.Text = "Wprowadź kod aktywacyjny";
@@ -811,8 +811,12 @@ namespace CeidgExplorer
         {
             var nipy = Tabela.SelectedItems.Cast<Firma>().Select(f => f.Nip).Where(x => x != "").ToList();
             if (nipy.Count == 0) return;
-            Clipboard.SetText(string.Join(Environment.NewLine, nipy));
-            Komunikat.Text = "Skopiowano " + nipy.Count + " NIP-ów.";
+            try
+            {
+                Clipboard.SetText(string.Join(Environment.NewLine, nipy));
+                Komunikat.Text = "Skopiowano " + nipy.Count + " NIP-ów.";
+            }
+            catch (Exception ex) { Komunikat.Text = "Nie udało się skopiować: " + ex.Message; }
         }
 
         // Zaznaczone wiersze w takiej postaci, że wklejone do Excela lądują w kolumnach.
@@ -820,8 +824,12 @@ namespace CeidgExplorer
         {
             var zaznaczone = Tabela.SelectedItems.Cast<Firma>().ToList();
             if (zaznaczone.Count == 0) return;
-            Clipboard.SetText(Eksport.DoSchowka(zaznaczone));
-            Komunikat.Text = "Skopiowano " + zaznaczone.Count + " " + Odmiana(zaznaczone.Count) + " (wklej do Excela).";
+            try
+            {
+                Clipboard.SetText(Eksport.DoSchowka(zaznaczone));
+                Komunikat.Text = "Skopiowano " + zaznaczone.Count + " " + Odmiana(zaznaczone.Count) + " (wklej do Excela).";
+            }
+            catch (Exception ex) { Komunikat.Text = "Nie udało się skopiować: " + ex.Message; }
         }
 
         // Wyszukanie wszystkich wpisów przypisanych do danego NIP-u (np. wszystkich osób powiązanych z firmą).
@@ -839,6 +847,7 @@ namespace CeidgExplorer
             Firma f = Tabela.SelectedItem as Firma;
             if (f == null) return;
             string url = "";
+            bool skopiowany = false;
             if (f.Zrodlo == "CEIDG") url = "https://aplikacja.ceidg.gov.pl/ceidg/ceidg.public.ui/search.aspx";
             else if (f.Zrodlo == "Wykaz VAT") url = "https://www.podatki.gov.pl/wykaz-podatnikow-vat-wyszukiwarka";
             else if (f.Zrodlo == "REGON") url = "https://wyszukiwarkaregon.stat.gov.pl/appBIR/index.aspx";
@@ -849,7 +858,7 @@ namespace CeidgExplorer
                 url = "https://prs.ms.gov.pl/krs/wyszukiwanie-podmiotu";
                 if (f.Krs != "")
                 {
-                    try { Clipboard.SetText(f.Krs); } catch { }
+                    try { Clipboard.SetText(f.Krs); skopiowany = true; } catch { }
                 }
             }
             if (url != "")
@@ -858,7 +867,9 @@ namespace CeidgExplorer
                 {
                     Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                     if (f.Zrodlo == "KRS" && f.Krs != "")
-                        Komunikat.Text = "Numer KRS " + f.Krs + " skopiowany — wklej go w wyszukiwarkę Portalu Rejestrów Sądowych.";
+                        Komunikat.Text = skopiowany
+                            ? "Numer KRS " + f.Krs + " skopiowany — wklej go w wyszukiwarkę Portalu Rejestrów Sądowych."
+                            : "Nie udało się skopiować numeru KRS " + f.Krs + " — wpisz go w wyszukiwarkę Portalu Rejestrów Sądowych.";
                 }
                 catch (Exception ex) { Komunikat.Text = "Nie udało się otworzyć przeglądarki: " + ex.Message; }
             }
