@@ -926,6 +926,7 @@ namespace CeidgExplorer
 
         void Wyczysc_Click(object n, RoutedEventArgs e)
         {
+            if (anulowanie != null) anulowanie.Cancel();
             WypelnijZKryteriow(null);
             SzybkieSzukanie.Text = "";
             FiltrWynikow.Text = "";
